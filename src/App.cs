@@ -90,7 +90,7 @@ internal sealed record ProjectLink(string Label, string Url)
 internal static class ProjectWeb
 {
     public const string ProjectName = "Criminal County";
-    public static readonly Uri Home = new("https://launcher-site.example/");
+    public static readonly Uri Home = new(Environment.GetEnvironmentVariable("BRANOREN_SITE") ?? "https://launcher-site.example/");
 
     /// <summary>
     /// Responses larger than 4 MiB or slower than 12 seconds fail the request instead of hanging or
