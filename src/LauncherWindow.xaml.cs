@@ -96,7 +96,7 @@ public partial class LauncherWindow : Window
 
     private async void OnUpdate(object sender, RoutedEventArgs e)
     {
-        // Stays disabled after a failure, so one release is never downloaded twice at once.
+        // Disabled once clicked, so one release is never downloaded twice at once; there is no retry.
         UpdateButton.IsEnabled = false;
         UpdateProgress.Visibility = Visibility.Visible;
         try
